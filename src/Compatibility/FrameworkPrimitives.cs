@@ -1,8 +1,10 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using Microsoft.Win32.SafeHandles;
 
 namespace ShortcutRemover.App.Compatibility;
 
@@ -139,4 +141,86 @@ public static class FrameworkCryptographicOperations
         for (var i = 0; i < buffer.Length; i++)
             buffer[i] = 0;
     }
+}
+
+public static class FrameworkPath
+{
+    public static char DirectorySeparatorChar => Path.DirectorySeparatorChar;
+    public static char AltDirectorySeparatorChar => Path.AltDirectorySeparatorChar;
+    public static string Combine(string path1, string path2) => Path.Combine(path1, path2);
+    public static string GetFullPath(string path) => Path.GetFullPath(path);
+    public static string? GetDirectoryName(string? path) => Path.GetDirectoryName(path);
+    [return: NotNullIfNotNull(nameof(path))]
+    public static string? GetFileName(string? path) => Path.GetFileName(path);
+    [return: NotNullIfNotNull(nameof(path))]
+    public static string? GetExtension(string? path) => Path.GetExtension(path);
+    [return: NotNullIfNotNull(nameof(path))]
+    public static string? GetFileNameWithoutExtension(string? path) => Path.GetFileNameWithoutExtension(path);
+    public static bool IsPathRooted(string? path) => Path.IsPathRooted(path);
+    public static bool IsPathFullyQualified(string path) => Path.IsPathFullyQualified(path);
+}
+
+public static class FrameworkFile
+{
+    public static bool Exists(string? path) => File.Exists(path);
+    public static IEnumerable<string> ReadLines(string path) => File.ReadLines(path);
+    public static string ReadAllText(string path) => File.ReadAllText(path);
+    public static FileAttributes GetAttributes(string path) => File.GetAttributes(path);
+    public static Task WriteAllTextAsync(string path, string? contents, CancellationToken cancellationToken) =>
+        File.WriteAllTextAsync(path, contents, cancellationToken);
+    public static void Move(string sourceFileName, string destFileName) => File.Move(sourceFileName, destFileName);
+    public static void Move(string sourceFileName, string destFileName, bool overwrite) =>
+        File.Move(sourceFileName, destFileName, overwrite);
+    public static void Delete(string path) => File.Delete(path);
+}
+
+public static class FrameworkDirectory
+{
+    public static DirectoryInfo CreateDirectory(string path) => Directory.CreateDirectory(path);
+}
+
+public static class FrameworkEnvironment
+{
+    public static string GetFolderPath(SpecialFolder folder) => Environment.GetFolderPath((Environment.SpecialFolder)folder);
+    public static string ExpandEnvironmentVariables(string name) => Environment.ExpandEnvironmentVariables(name);
+
+    public enum SpecialFolder
+    {
+        LocalApplicationData = Environment.SpecialFolder.LocalApplicationData
+    }
+}
+
+public static class FrameworkConvert
+{
+    public static string ToHexString(byte[] inArray) => Convert.ToHexString(inArray);
+    public static string ToBase64String(byte[] inArray) => Convert.ToBase64String(inArray);
+    public static byte[] FromBase64String(string s) => Convert.FromBase64String(s);
+    public static string? ToString(object? value) => Convert.ToString(value);
+}
+
+public static class FrameworkMath
+{
+    public static int Min(int val1, int val2) => Math.Min(val1, val2);
+    public static int Max(int val1, int val2) => Math.Max(val1, val2);
+    public static double Max(double val1, double val2) => Math.Max(val1, val2);
+}
+
+public static class FrameworkRandomAccess
+{
+    public static long GetLength(SafeFileHandle handle) => RandomAccess.GetLength(handle);
+    public static int Read(SafeFileHandle handle, Span<byte> buffer, long fileOffset) => RandomAccess.Read(handle, buffer, fileOffset);
+    public static ValueTask<int> ReadAsync(SafeFileHandle handle, Memory<byte> buffer, long fileOffset, CancellationToken cancellationToken) =>
+        RandomAccess.ReadAsync(handle, buffer, fileOffset, cancellationToken);
+}
+
+public static class FrameworkStreamExtensions
+{
+    public static ValueTask WriteAsync(Stream stream, ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken) =>
+        stream.WriteAsync(buffer, cancellationToken);
+    public static void Write(Stream stream, ReadOnlySpan<byte> buffer) => stream.Write(buffer);
+}
+
+public static class FrameworkOperatingSystem
+{
+    public static bool IsWindows() => OperatingSystem.IsWindows();
 }

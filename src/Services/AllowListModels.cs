@@ -9,8 +9,8 @@ public sealed record AllowListEntry(
     string Sha256,
     DateTimeOffset AddedAt,
     string Source,
-    DateTimeOffset? LastMatchedAt,
-    int HitCount)
+    DateTimeOffset? LastMatchedAt = null,
+    int HitCount = 0)
 {
     /// <summary>
     /// Init-only, so a state change means a new record via with.
@@ -44,3 +44,12 @@ public sealed record AllowListRevalidationResult(
     int EnabledCount,
     int FailedCount,
     bool Committed);
+
+/// <summary>
+/// Only ActiveExact rows can allow a file; NeedsRevalidation rows wait for a user revalidation.
+/// </summary>
+public enum AllowRuleState
+{
+    ActiveExact,
+    NeedsRevalidation
+}

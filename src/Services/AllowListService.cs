@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ShortcutRemover.App.Compatibility;
-using ShortcutRemover.Core.Abstractions;
 using ShortcutRemover.App.Infrastructure;
 using FrameworkFile = ShortcutRemover.App.Compatibility.FrameworkFile;
 using FrameworkPath = ShortcutRemover.App.Compatibility.FrameworkPath;
@@ -229,7 +228,7 @@ public sealed class AllowListService
         var requested = paths.ToArray();
         if (requested.Length == 0)
         {
-            return new AllowListBatchAddResult(0, 0, 0, Complete: true);
+            return new AllowListBatchAddResult(0, 0, 0, Committed: true);
         }
 
         // Verify and hash the whole selected batch before entering the store
@@ -251,7 +250,7 @@ public sealed class AllowListService
         {
             // A failure to open, identify or hash any single file rejects the whole batch: Added
             // is 0 and every requested path counts as rejected.
-            return new AllowListBatchAddResult(0, requested.Length, 0, Complete: false);
+            return new AllowListBatchAddResult(0, requested.Length, 0, Committed: false);
         }
 
         using (snapshots)
@@ -278,7 +277,7 @@ public sealed class AllowListService
         var selectedIds = entryIds.Where(value => value != Guid.Empty).Distinct().ToArray();
         if (selectedIds.Length == 0)
         {
-            return new AllowListRevalidationResult(0, 0, Complete: false);
+            return new AllowListRevalidationResult(0, 0, Committed: false);
         }
 
         await _gate.WaitAsync(cancellationToken);
@@ -292,7 +291,7 @@ public sealed class AllowListService
             if (selected.Length != selectedIds.Length
                 || selected.Any(entry => entry.State != AllowRuleState.NeedsRevalidation))
             {
-                return new AllowListRevalidationResult(0, selectedIds.Length, Complete: false);
+                return new AllowListRevalidationResult(0, selectedIds.Length, Committed: false);
             }
 
             // Pin and hash every selected path before allow-list.json changes.
@@ -306,7 +305,7 @@ public sealed class AllowListService
                     out var duplicateCount)
                 || duplicateCount != 0)
             {
-                return new AllowListRevalidationResult(0, selectedIds.Length, Complete: false);
+                return new AllowListRevalidationResult(0, selectedIds.Length, Committed: false);
             }
 
             using (snapshots)
@@ -350,7 +349,7 @@ public sealed class AllowListService
             // The cache is updated only after the save succeeded. A failed save leaves both the
             // store and the cache on the old rows.
             _cache = existing;
-            return new AllowListRevalidationResult(selectedIds.Length, 0, Complete: true);
+            return new AllowListRevalidationResult(selectedIds.Length, 0, Committed: true);
         }
         catch (OperationCanceledException)
         {
@@ -365,7 +364,7 @@ public sealed class AllowListService
         {
             // Any I/O, identity or hash failure is reported as all selected rows rejected,
             // matching the all-or-nothing rule.
-            return new AllowListRevalidationResult(0, selectedIds.Length, Complete: false);
+            return new AllowListRevalidationResult(0, selectedIds.Length, Committed: false);
         }
         finally
         {
@@ -1042,7 +1041,7 @@ public sealed class AllowListService
                 snapshots.Items.Count,
                 duplicateCount,
                 replacedCount,
-                Complete: true);
+                Committed: true);
         }
         finally
         {

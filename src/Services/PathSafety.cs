@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
+using ShortcutRemover.App.Compatibility;
 
 namespace ShortcutRemover.App.Services;
 
@@ -58,5 +59,86 @@ public sealed record DirectorySnapshot(
             lease.Identity,
             lease.LastWriteTimeUtc,
             lease.Attributes);
+    }
+}
+
+/// <summary>
+/// Containment and link checks shared by every verified open; paths compare ignoring case, as
+/// Windows does.
+/// </summary>
+public static class PathSafety
+{
+    public static bool IsWithinRoot(string path, string root)
+    {
+        var fullPath = Trim(path);
+        var fullRoot = Trim(root);
+        // The separator after the root keeps a sibling such as C:\data2 out of C:\data.
+        return fullPath.Equals(fullRoot, StringComparison.OrdinalIgnoreCase)
+               || fullPath.StartsWith(fullRoot + FrameworkPath.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+    }
+
+    public static void EnsureLeaseMatchesLogicalPath(VerifiedPathLease lease)
+    {
+        // A final path other than the requested one, or a reparse point itself, means the item
+        // was reached through a link or junction.
+        if (!Trim(lease.FinalPath).Equals(Trim(lease.LogicalPath), StringComparison.OrdinalIgnoreCase)
+            || lease.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            throw new InvalidOperationException("The opened item resolved through a link or junction.");
+    }
+
+    public static VerifiedPathLease OpenVerifiedDirectory(string path, string? allowedFinalRoot = null)
+    {
+        var lease = VerifiedPathLease.OpenDirectory(path);
+        try
+        {
+            EnsureLeaseMatchesLogicalPath(lease);
+            if (allowedFinalRoot != null && !IsWithinRoot(lease.FinalPath, allowedFinalRoot))
+                throw new InvalidOperationException("The opened directory resolved outside the selected root.");
+            return lease;
+        }
+        catch
+        {
+            lease.Dispose();
+            throw;
+        }
+    }
+
+    public static VerifiedDirectoryChain OpenOrCreateVerifiedDirectoryChain(string directory)
+    {
+        // Levels are collected from the directory up to its root, then opened root first, so no
+        // folder is created below one that failed its check.
+        var levels = new Stack<string>();
+        for (string? level = FrameworkPath.GetFullPath(directory); level != null; level = FrameworkPath.GetDirectoryName(level))
+            levels.Push(level);
+        var opened = new List<VerifiedPathLease>();
+        try
+        {
+            foreach (var level in levels)
+            {
+                FrameworkDirectory.CreateDirectory(level);
+                opened.Add(OpenVerifiedDirectory(level));
+            }
+            return new VerifiedDirectoryChain(opened);
+        }
+        catch
+        {
+            new VerifiedDirectoryChain(opened).Dispose();
+            throw;
+        }
+    }
+
+    private static string Trim(string path) =>
+        FrameworkPath.GetFullPath(path).TrimEnd(FrameworkPath.DirectorySeparatorChar, FrameworkPath.AltDirectorySeparatorChar);
+}
+
+/// <summary>
+/// Holds each folder of a path open while the store under it is used; released deepest first.
+/// </summary>
+public sealed class VerifiedDirectoryChain(IReadOnlyList<VerifiedPathLease> leases) : IDisposable
+{
+    public void Dispose()
+    {
+        for (var index = leases.Count - 1; index >= 0; index--)
+            leases[index].Dispose();
     }
 }

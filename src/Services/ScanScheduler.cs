@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using ShortcutRemover.App.Helpers;
 using ShortcutRemover.App.Models;
 
 namespace ShortcutRemover.App.Services;

@@ -24,3 +24,28 @@ public sealed record SecurityAuditError(
     string Type,
     string Code,
     string Message);
+
+public enum SecurityAuditPhase
+{
+    Attempted,
+    Terminal
+}
+
+public enum SecurityAuditWriteStage
+{
+    Attempted,
+    Terminal
+}
+
+public enum SecurityAuditResult
+{
+    Pending,
+    Succeeded,
+    Failed
+}
+
+public enum SecurityAuditObservationState
+{
+    Present,
+    Missing
+}

@@ -1,0 +1,10 @@
+namespace ShortcutRemover.App.Models;
+
+public enum FindingSeverity
+{
+    Information,
+    Low,
+    Medium,
+    High,
+    Critical
+}

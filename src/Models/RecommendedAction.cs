@@ -1,0 +1,9 @@
+namespace ShortcutRemover.App.Models;
+
+public enum RecommendedAction
+{
+    Review,
+    Remove,
+    Quarantine,
+    RestoreAttributes
+}

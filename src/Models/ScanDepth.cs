@@ -1,0 +1,7 @@
+namespace ShortcutRemover.App.Models;
+
+public enum ScanDepth
+{
+    Quick,
+    Deep
+}

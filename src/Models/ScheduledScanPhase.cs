@@ -1,0 +1,8 @@
+namespace ShortcutRemover.App.Models;
+
+public enum ScheduledScanPhase
+{
+    Starting,
+    Scanning,
+    Completed
+}

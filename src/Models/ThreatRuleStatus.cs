@@ -1,0 +1,8 @@
+namespace ShortcutRemover.App.Models;
+
+public enum ThreatRuleStatus
+{
+    Valid,
+    Expired,
+    Invalid
+}

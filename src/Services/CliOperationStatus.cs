@@ -1,0 +1,8 @@
+namespace ShortcutRemover.App.Services;
+
+public enum CliOperationStatus
+{
+    Succeeded,
+    Failed,
+    Canceled
+}

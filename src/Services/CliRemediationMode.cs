@@ -1,0 +1,7 @@
+namespace ShortcutRemover.App.Services;
+
+public enum CliRemediationMode
+{
+    DryRun,
+    Apply
+}
