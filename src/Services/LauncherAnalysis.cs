@@ -8,6 +8,7 @@ public sealed record LauncherAnalysis(LauncherConfidence Confidence, string Reas
     public static LauncherAnalysis Review(string reason) => new(LauncherConfidence.Review, reason);
     public static LauncherAnalysis High(string reason) => new(LauncherConfidence.High, reason);
 }
+
 public enum LauncherConfidence
 {
     None,
