@@ -236,7 +236,8 @@ public partial class AllowListWindow
             e.Handled = true;
             RevalidateRuleButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         }
-        else if (e.Key == Key.Delete && RemoveRuleButton.IsEnabled)
+        else if (e.Key == Key.Delete && RemoveRuleButton.IsEnabled
+            && e.OriginalSource is not System.Windows.Controls.Primitives.TextBoxBase)
         {
             e.Handled = true;
             RemoveRuleButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));

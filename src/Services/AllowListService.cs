@@ -962,6 +962,7 @@ public sealed class AllowListService
         }
         catch (OperationCanceledException)
         {
+            snapshots.Dispose();
             throw;
         }
         catch (Exception exception) when (

@@ -6,11 +6,12 @@ namespace ShortcutRemover.App.Services;
 public static class ArgumentAnalyzer
 {
     /// <summary>
-    /// Captures a quoted or bare path ending in a script or executable extension; the lookahead
-    /// requires the extension to end at whitespace, a quote or end of text.
+    /// Captures a quoted or bare path ending in a script or executable extension; a bare path
+    /// stops at whitespace, and the lookahead requires the extension to end at whitespace, a quote
+    /// or end of text.
     /// </summary>
     private static readonly Regex PayloadPathRegex = new(
-        @"(?ix)(?:\""|\')?(?<path>(?:[a-z]:)?[^\""\'<>|?*\r\n]*?\.(?:vbs|vbe|js|jse|wsf|wsh|cmd|bat|ps1|hta|scr|com|pif|exe|dll))(?=\s|\""|\'|$)",
+        @"(?ix)(?<quote>\""|\')?(?<path>(?:[a-z]:)?(?(quote)[^\""\'<>|?*\r\n]|[^\s\""\'<>|?*])*?\.(?:vbs|vbe|js|jse|wsf|wsh|cmd|bat|ps1|hta|scr|com|pif|exe|dll))(?=\s|\""|\'|$)",
         RegexOptions.None,
         Regex.InfiniteMatchTimeout);
     private static Regex PayloadPathPattern()

@@ -46,8 +46,11 @@ public static class AutorunAnalyzer
                 // The first payload found is reported even if later lines score higher.
                 referencedPayload ??= payload;
                 // Takes the first token of the command, stripping surrounding quotes, as the
-                // launched program.
-                var executable = (value.TrimStart().Trim('"').Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty);
+                // launched program; a quoted program ends at its closing quote, not at a space.
+                var closingQuote = value.StartsWith('"') ? value.IndexOf('"', 1) : -1;
+                var executable = closingQuote > 0 && closingQuote < value.Length - 1
+                    ? value[1..closingQuote]
+                    : (value.TrimStart().Trim('"').Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty);
                 if (ThreatHeuristics.IsCommandInterpreter(executable)) score += 35;
                 if (payload is not null && ThreatHeuristics.IsScriptPath(payload)) score += 30;
                 if (payload is not null && fileExists(payload))

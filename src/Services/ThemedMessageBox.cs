@@ -138,7 +138,7 @@ public static class ThemedMessageBox
                 Margin = new Thickness(8, 0, 0, 0),
                 Content = LocalizationService.Get($"Dialog{choice}"),
                 IsDefault = choice == effectiveDefault,
-                IsCancel = choice == MessageBoxResult.Cancel || choice == MessageBoxResult.No
+                IsCancel = choice == MessageBoxResult.Cancel || (choice == MessageBoxResult.No && buttons == MessageBoxButton.YesNo)
             };
             button.SetResourceReference(FrameworkElement.StyleProperty, choice == effectiveDefault ? "PrimaryButton" : "SecondaryButton");
             AutomationProperties.SetName(button, FrameworkConvert.ToString(button.Content) ?? choice.ToString());

@@ -28,8 +28,8 @@ public sealed class VerifiedPathLease : IDisposable
     {
         _handle = handle;
         LogicalPath = FrameworkPath.GetFullPath(logicalPath);
-        // If any lookup here throws, the constructor fails and the handle is not stored; the
-        // ForScan and ForRemediation directory openers dispose it in that case.
+        // If any lookup here throws, the constructor fails and the handle is not stored; each
+        // opener disposes it in that case.
         FinalPath = GetFinalPath(handle);
         var info = GetInformation(handle);
         Identity = FormatIdentity(info);
@@ -52,7 +52,8 @@ public sealed class VerifiedPathLease : IDisposable
         // can keep modifying the directory while it is held.
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), FileListDirectory | FileReadAttributes, FileShare.ReadWrite, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not safely open directory: " + path);
-        return new VerifiedPathLease(handle, path);
+        try { return new VerifiedPathLease(handle, path); }
+        catch { handle.Dispose(); throw; }
     }
 
     public static VerifiedPathLease OpenDirectoryForScan(string path)
@@ -69,7 +70,8 @@ public sealed class VerifiedPathLease : IDisposable
     {
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), GenericRead | FileReadAttributes, FileShare.Read, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint | FileAttributeNormal, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not safely open file: " + path);
-        return new VerifiedPathLease(handle, path);
+        try { return new VerifiedPathLease(handle, path); }
+        catch { handle.Dispose(); throw; }
     }
 
     public static VerifiedPathLease OpenDirectoryForRemediation(string path)
@@ -86,7 +88,8 @@ public sealed class VerifiedPathLease : IDisposable
         // share-read blocks other writers and deleters.
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), GenericRead | DeleteAccess | FileReadAttributes, FileShare.Read, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint | FileAttributeNormal, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not lock the item for remediation: " + path);
-        return new VerifiedPathLease(handle, path);
+        try { return new VerifiedPathLease(handle, path); }
+        catch { handle.Dispose(); throw; }
     }
 
     public void MarkFileForDeletion()

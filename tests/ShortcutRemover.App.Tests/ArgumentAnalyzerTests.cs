@@ -16,6 +16,14 @@ public sealed class ArgumentAnalyzerTests
     }
 
     [Fact]
+    public void BarePayloadAfterInterpreterSwitchesIsResolvedAlone()
+    {
+        using var root = new TempFolder();
+
+        Assert.Equal(root.Combine("x.vbs"), ArgumentAnalyzer.FindReferencedPayload("wscript /b /nologo x.vbs", root.Path, root.Path, _ => false));
+    }
+
+    [Fact]
     public void IgnoresPayloadsOutsideTheRootAndPrefersOneThatExists()
     {
         using var root = new TempFolder();

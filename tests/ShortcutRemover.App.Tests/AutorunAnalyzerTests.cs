@@ -21,6 +21,20 @@ public sealed class AutorunAnalyzerTests
     }
 
     [Fact]
+    public void QuotedInterpreterPathWithSpaceFollowedByArgumentsCountsAsLauncher()
+    {
+        using var root = new TempFolder();
+        var autorun = root.Combine("autorun.inf");
+        File.WriteAllText(autorun, "[autorun]\nopen=\"tools dir/wscript.exe\" x.vbs\n");
+        File.WriteAllText(root.Combine("x.vbs"), "payload");
+
+        var assessment = AutorunAnalyzer.Analyze(autorun, root.Path, getAttributes: _ => FileAttributes.Normal);
+
+        Assert.Equal(100, assessment.Score);
+        Assert.Equal(root.Combine("x.vbs"), assessment.ReferencedPayload);
+    }
+
+    [Fact]
     public void FileWithoutLaunchKeysOrUnreadableFileIsNotSuspicious()
     {
         using var root = new TempFolder();
