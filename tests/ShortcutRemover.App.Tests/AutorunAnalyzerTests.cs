@@ -4,33 +4,21 @@ namespace ShortcutRemover.App.Tests;
 
 public sealed class AutorunAnalyzerTests
 {
-    [Fact]
-    public void InterpreterLaunchingHiddenScriptIsSelectedAtFullScore()
+    [Theory]
+    [InlineData("open=cmd.exe /c \"x.vbs\"", FileAttributes.Hidden)]
+    [InlineData("open=\"tools dir/wscript.exe\" x.vbs", FileAttributes.Normal)]
+    public void InterpreterLaunchingScriptIsSelectedAtFullScore(string launchLine, FileAttributes payloadAttributes)
     {
         using var root = new TempFolder();
         var autorun = root.Combine("autorun.inf");
-        File.WriteAllText(autorun, "[autorun]\nopen=cmd.exe /c \"x.vbs\"\n");
+        File.WriteAllText(autorun, "[autorun]\n" + launchLine + "\n");
         File.WriteAllText(root.Combine("x.vbs"), "payload");
 
-        var assessment = AutorunAnalyzer.Analyze(autorun, root.Path, getAttributes: _ => FileAttributes.Hidden);
+        var assessment = AutorunAnalyzer.Analyze(autorun, root.Path, getAttributes: _ => payloadAttributes);
 
         Assert.True(assessment.IsSuspicious);
         Assert.Equal(100, assessment.Score);
         Assert.True(assessment.SelectByDefault);
-        Assert.Equal(root.Combine("x.vbs"), assessment.ReferencedPayload);
-    }
-
-    [Fact]
-    public void QuotedInterpreterPathWithSpaceFollowedByArgumentsCountsAsLauncher()
-    {
-        using var root = new TempFolder();
-        var autorun = root.Combine("autorun.inf");
-        File.WriteAllText(autorun, "[autorun]\nopen=\"tools dir/wscript.exe\" x.vbs\n");
-        File.WriteAllText(root.Combine("x.vbs"), "payload");
-
-        var assessment = AutorunAnalyzer.Analyze(autorun, root.Path, getAttributes: _ => FileAttributes.Normal);
-
-        Assert.Equal(100, assessment.Score);
         Assert.Equal(root.Combine("x.vbs"), assessment.ReferencedPayload);
     }
 
