@@ -4,13 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ShortcutRemover.App.Compatibility;
 using ShortcutRemover.App.Infrastructure;
-using FrameworkFile = ShortcutRemover.App.Compatibility.FrameworkFile;
-using FrameworkPath = ShortcutRemover.App.Compatibility.FrameworkPath;
-using FrameworkConvert = ShortcutRemover.App.Compatibility.FrameworkConvert;
-using FrameworkCryptographicOperations = ShortcutRemover.App.Compatibility.FrameworkCryptographicOperations;
-using FrameworkMath = ShortcutRemover.App.Compatibility.FrameworkMath;
-using FrameworkSHA256 = ShortcutRemover.App.Compatibility.FrameworkSHA256;
-using FrameworkStreamExtensions = ShortcutRemover.App.Compatibility.FrameworkStreamExtensions;
 
 namespace ShortcutRemover.App.Services;
 
@@ -1187,7 +1180,7 @@ public sealed class AllowListService
         var value = sha256.Trim();
         // The length is checked on the trimmed value: 64 hex characters are 32 bytes, the size of
         // a SHA-256 digest.
-        if (value.Length != 64 || value.Any(value => !Uri.IsHexDigit(value)))
+        if (value.Length != 64 || value.Any(character => !Uri.IsHexDigit(character)))
         {
             return false;
         }
