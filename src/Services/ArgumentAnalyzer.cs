@@ -14,10 +14,6 @@ public static class ArgumentAnalyzer
         @"(?ix)(?<quote>\""|\')?(?<path>(?:[a-z]:)?(?(quote)[^\""\'<>|?*\r\n]|[^\s\""\'<>|?*])*?\.(?:vbs|vbe|js|jse|wsf|wsh|cmd|bat|ps1|hta|scr|com|pif|exe|dll))(?=\s|\""|\'|$)",
         RegexOptions.None,
         Regex.InfiniteMatchTimeout);
-    private static Regex PayloadPathPattern()
-    {
-        return PayloadPathRegex;
-    }
     /// <summary>
     /// Returns the first in-root candidate that exists, else the first in-root candidate, else null
     /// when nothing resolves inside targetRoot.
@@ -31,7 +27,7 @@ public static class ArgumentAnalyzer
         var expanded = FrameworkEnvironment.ExpandEnvironmentVariables(arguments)
             .Replace("%~dp0", shortcutDirectory + FrameworkPath.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
             .Replace("%CD%", shortcutDirectory, StringComparison.OrdinalIgnoreCase);
-        var candidates = PayloadPathPattern()
+        var candidates = PayloadPathRegex
             .Matches(expanded)
             .Cast<Match>()
             .Select(match => match.Groups["path"].Value.Trim('"', '\'', ' '))
