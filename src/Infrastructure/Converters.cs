@@ -201,8 +201,8 @@ public sealed class LocalizedDateTimeConverter : IValueConverter
         // argument.
         return value switch
         {
-            DateTimeOffset dateTimeOffset => dateTimeOffset.ToString("g", System.Globalization.CultureInfo.CurrentCulture),
-            DateTime dateTime => dateTime.ToString("g", System.Globalization.CultureInfo.CurrentCulture),
+            DateTimeOffset dateTimeOffset => dateTimeOffset.ToString("g", CultureInfo.CurrentCulture),
+            DateTime dateTime => dateTime.ToString("g", CultureInfo.CurrentCulture),
             _ => value?.ToString() ?? string.Empty
         };
     }
@@ -227,7 +227,7 @@ public sealed class QuarantineOriginalPathConverter : IValueConverter
                 LocalizationService.Get("RecoveryDamagedItem"),
             "@RecoveryIntegrityKeyUnavailable" =>
                 LocalizationService.Get("RecoveryIntegrityKeyUnavailable"),
-            var path => path ?? string.Empty
+            var path => path
         };
     }
 

@@ -39,7 +39,7 @@ public sealed class UserPreferencesService
                 // 3, so the next load reads the primary again.
                 preferences = preferences! with { SchemaVersion = 3 };
                 WriteAtomic(_path, JsonSerializer.Serialize(preferences, JsonOptions));
-                return ToSnapshot(preferences!);
+                return ToSnapshot(preferences);
             }
             // Defaults when neither file is readable; nothing is written in this case, so a
             // missing file stays missing until a Save call.
