@@ -28,8 +28,8 @@ public sealed class VerifiedPathLease : IDisposable
     {
         _handle = handle;
         LogicalPath = FrameworkPath.GetFullPath(logicalPath);
-        // If any lookup here throws, the constructor fails and the handle is not stored; each
-        // opener disposes it in that case.
+        // If any lookup here throws, the constructor fails and the handle is not stored;
+        // FromOpenedHandle disposes it in that case.
         FinalPath = GetFinalPath(handle);
         var info = GetInformation(handle);
         Identity = FormatIdentity(info);
@@ -52,8 +52,7 @@ public sealed class VerifiedPathLease : IDisposable
         // can keep modifying the directory while it is held.
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), FileListDirectory | FileReadAttributes, FileShare.ReadWrite, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not safely open directory: " + path);
-        try { return new VerifiedPathLease(handle, path); }
-        catch { handle.Dispose(); throw; }
+        return FromOpenedHandle(handle, path);
     }
 
     public static VerifiedPathLease OpenDirectoryForScan(string path)
@@ -62,24 +61,21 @@ public sealed class VerifiedPathLease : IDisposable
         // scan holds it.
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), FileListDirectory | FileReadAttributes, FileShare.Read, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not safely pin scan directory: " + path);
-        try { return new VerifiedPathLease(handle, path); }
-        catch { handle.Dispose(); throw; }
+        return FromOpenedHandle(handle, path);
     }
 
     public static VerifiedPathLease OpenFileForScan(string path)
     {
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), GenericRead | FileReadAttributes, FileShare.Read, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint | FileAttributeNormal, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not safely open file: " + path);
-        try { return new VerifiedPathLease(handle, path); }
-        catch { handle.Dispose(); throw; }
+        return FromOpenedHandle(handle, path);
     }
 
     public static VerifiedPathLease OpenDirectoryForRemediation(string path)
     {
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), FileListDirectory | FileWriteAttributes | FileReadAttributes, FileShare.Read, IntPtr.Zero, OpenExisting, FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not lock the directory for attribute repair: " + path);
-        try { return new VerifiedPathLease(handle, path); }
-        catch { handle.Dispose(); throw; }
+        return FromOpenedHandle(handle, path);
     }
 
     public static VerifiedPathLease OpenFileForRemediation(string path)
@@ -88,6 +84,14 @@ public sealed class VerifiedPathLease : IDisposable
         // share-read blocks other writers and deleters.
         var handle = CreateFileW(FrameworkPath.GetFullPath(path), GenericRead | DeleteAccess | FileReadAttributes, FileShare.Read, IntPtr.Zero, OpenExisting, FileFlagOpenReparsePoint | FileAttributeNormal, IntPtr.Zero);
         if (handle.IsInvalid) throw new Win32Exception(Marshal.GetLastWin32Error(), "Could not lock the item for remediation: " + path);
+        return FromOpenedHandle(handle, path);
+    }
+
+    /// <summary>
+    /// Every opener hands its handle here, so a handle whose lookups fail is closed, not leaked.
+    /// </summary>
+    private static VerifiedPathLease FromOpenedHandle(SafeFileHandle handle, string path)
+    {
         try { return new VerifiedPathLease(handle, path); }
         catch { handle.Dispose(); throw; }
     }
